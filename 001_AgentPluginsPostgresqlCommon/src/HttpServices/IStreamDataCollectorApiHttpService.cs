@@ -10,5 +10,5 @@ public interface IStreamDataCollectorApiHttpService
     /// <summary>
     /// Method for sending events to resource event saver
     /// </summary>
-    Task PushEvents(string streamKey, IList events, long userspaceId, CancellationToken cancellationToken);
+    Task PushEvents(string streamKey, ArrayList events, long userspaceId, CancellationToken cancellationToken);
 }

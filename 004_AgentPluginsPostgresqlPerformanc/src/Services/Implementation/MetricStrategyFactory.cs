@@ -1,6 +1,5 @@
 using Agent.Plugins.Postgresql.Common.Services;
 using Agent.Plugins.Postgresql.PerformanceMetrics.MetricStrategies;
-using Agent.Plugins.Postgresql.PerformanceMetrics.Settings;
 
 namespace Agent.Plugins.Postgresql.PerformanceMetrics.Services.Implementation
 {
