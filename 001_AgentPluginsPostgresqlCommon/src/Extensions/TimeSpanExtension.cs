@@ -23,7 +23,7 @@ public static class TimeSpanExtension
         }
 
         // A bare number such as "30" is read as seconds.
-        var secondsMatch = Regex.Match(timeoutString, @"^(?<seconds>\d+)s$|(?<seconds>\d+)$");
+        var secondsMatch = Regex.Match(timeoutString, @"^(?<seconds>\d+)s$|^(?<seconds>\d+)$");
 
         if (secondsMatch.Success)
         {
