@@ -1,0 +1,96 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using Agent.Plugins.Postgresql.Common.Services.Implementation;
+using IronSnappy;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Monq.Plugins.Abstractions;
+using Newtonsoft.Json;
+using PrometheusGrpc;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Agent.Plugins.Postgresql.Tests;
+
+/// <summary>
+/// Does the agent's part for a test: both bootstraps registered into one service collection, the
+/// task's strategy resolved and run. The HttpClient's primary handler takes the collector's place,
+/// and the logs that EventLoggerService writes are recorded.
+/// </summary>
+public sealed class TestHost : ILoggerProvider, ILogger
+{
+    public const string RemoteWritePath = "/api/public/mcs/v1/metrics-collector/prometheus/remote-write";
+
+    public List<(HttpRequestMessage Request, byte[] Body)> Requests { get; } = new();
+    public List<JsonObject> Logs { get; } = new();
+    /// <summary> The collector's status for the request of this number, from 1. </summary>
+    public Func<int, HttpStatusCode> Answer { get; set; } = _ => HttpStatusCode.OK;
+
+    public static Dictionary<string, object> Variables(string json, int? port = null)
+    {
+        var variables = JsonConvert.DeserializeObject<Dictionary<string, object>>(json)!;
+        variables.TryAdd("host", Environment.GetEnvironmentVariable("PGHOST") ?? "127.0.0.1");
+        variables.TryAdd("port", port ?? int.Parse(Environment.GetEnvironmentVariable("PGPORT") ?? "5432"));
+        variables.TryAdd("username", Environment.GetEnvironmentVariable("PGUSER") ?? "postgres");
+        variables.TryAdd("password", Environment.GetEnvironmentVariable("PGPASSWORD") ?? "postgres");
+        variables.TryAdd("streamKey", "test-key");
+        variables.TryAdd("userspaceId", 7);
+        variables.TryAdd("consoleSyncLogLevel", "Debug");
+        return variables;
+    }
+
+    public async Task Run(string command, Dictionary<string, object> variables)
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["BaseUri"] = "http://collector.test/" })
+            .Build();
+        var services = new ServiceCollection().AddLogging(logging => logging.AddProvider(this));
+        services.AddHttpClient();
+        services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessageHandler(() => new Collector(this)));
+        var bootstraps = new IPluginTaskBootstrap[] { new RequestDataFlowBootstrap(), new PerformanceMetricsBootstrap() };
+        foreach (var bootstrap in bootstraps)
+        {
+            bootstrap.RegisterServiceProvider(services, configuration);
+        }
+
+        var pluginTask = bootstraps.Select(bootstrap => bootstrap.PluginTask).Single(task => task.Command == command);
+        await using var provider = services.BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var strategy = (IPluginTaskStrategy)scope.ServiceProvider.GetRequiredService(pluginTask.StrategyType);
+        await strategy.Run(variables, Array.Empty<string>(), CancellationToken.None);
+    }
+
+    /// <summary> Every series of the remote-write requests, decoded as a receiver does. </summary>
+    public List<TimeSeries> Series() => Requests
+        .Where(request => request.Request.RequestUri!.AbsolutePath == RemoteWritePath)
+        .SelectMany(request => WriteRequest.Parser.ParseFrom(Snappy.Decode(request.Body)).Timeseries)
+        .ToList();
+
+    public JsonObject TaskEnd() => Logs.Last(log => (string?)log["message"] == "end" && log["stepName"] is null);
+
+    ILogger ILoggerProvider.CreateLogger(string categoryName)
+        => categoryName == typeof(EventLoggerService).FullName ? this : NullLogger.Instance;
+
+    void ILogger.Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+        Func<TState, Exception?, string> formatter) => Logs.Add(JsonNode.Parse(formatter(state, exception))!.AsObject());
+
+    bool ILogger.IsEnabled(LogLevel logLevel) => true;
+
+    IDisposable? ILogger.BeginScope<TState>(TState state) => null;
+
+    void IDisposable.Dispose()
+    {
+    }
+
+    private sealed class Collector(TestHost host) : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            host.Requests.Add((request, await request.Content!.ReadAsByteArrayAsync(cancellationToken)));
+            return new HttpResponseMessage(host.Answer(host.Requests.Count));
+        }
+    }
+}
