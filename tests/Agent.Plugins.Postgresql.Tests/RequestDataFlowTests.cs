@@ -83,4 +83,16 @@ public class RequestDataFlowTests
         Assert.Empty(_host.Requests);
         Assert.Equal("error", (string?)_host.TaskEnd()["level"]);
     }
+
+    [Fact]
+    public async Task A_row_whose_value_is_not_a_number_is_skipped_and_traced_under_its_step()
+    {
+        await _host.Run(Command, TestHost.Variables("""
+            { "dbName": "postgres", "query": "SELECT * FROM (VALUES ('abc'), ('2')) AS t(value)", "sendAs": "Metrics", "consoleSyncLogLevel": "Trace" }
+            """));
+
+        Assert.Equal(2, _host.Series().Single().Samples.Single().Value);
+        Assert.Contains(_host.Logs, log => (string?)log["stepName"] == "metricsProcessing" && log["stepTimeElapsedMs"] is null
+                                           && (string?)log["level"] == "error");
+    }
 }

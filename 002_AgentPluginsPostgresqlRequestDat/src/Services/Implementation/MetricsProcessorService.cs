@@ -144,7 +144,7 @@ public class MetricsProcessorService : IMetricsProcessorService
             catch (Exception ex)
             {
                 if (options.ConsoleSyncLogLevel <= Microsoft.Extensions.Logging.LogLevel.Trace)
-                    await LogTraceException(options, ex, ProcessResponseTimeStepName);
+                    await LogTraceException(options, ex, ProcessResponseStepName);
             }
         }
 
