@@ -30,7 +30,6 @@ public static class ObjectExtensions
     /// </summary>
     public static IDictionary<string, object> ToDictionary(this object source)
         => source.GetType().GetProperties()
-            .Where(property => property.GetIndexParameters().Length == 0)
             .ToDictionary(
                 property => JsonNamingPolicy.CamelCase.ConvertName(property.Name),
                 property => ToValue(property.GetValue(source)));
