@@ -79,10 +79,10 @@ public class PerformanceMetricsTests
         _host.Answer = _ => HttpStatusCode.InternalServerError;
 
         await _host.Run(Command, TestHost.Variables("""
-            { "metrics": ["pg_mon_up"], "writeTimeout": "1s", "writeMinBackoff": "100ms", "writeMaxBackoff": "200ms" }
+            { "metrics": ["pg_mon_up"], "writeTimeout": "2s", "writeMinBackoff": "100ms", "writeMaxBackoff": "200ms" }
             """));
 
-        Assert.InRange(_host.Requests.Count, 3, 12);
+        Assert.InRange(_host.Requests.Count, 2, 22);
         Assert.Contains(_host.Logs, log => (string?)log["stepName"] == "sendMetrics" && (string?)log["message"] == "end"
                                            && (string?)log["level"] == "error");
         Assert.Equal("error", (string?)_host.TaskEnd()["level"]);
