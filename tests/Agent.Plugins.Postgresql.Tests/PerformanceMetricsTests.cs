@@ -31,6 +31,8 @@ public class PerformanceMetricsTests
     {
         await _host.Run(Command, TestHost.Variables("""{ "metrics": ["pg_mon_nope", "pg_mon_up"] }"""));
 
+        Assert.Equal("pg_mon_nope", (string?)_host.Logs[0]["metrics"]![0]);
+
         Assert.Contains(_host.Logs, log => (string?)log["unknownMetric"] == "pg_mon_nope" && (string?)log["level"] == "error");
         Assert.Equal("pg_mon_up", _host.Series().Single().Labels[0].Value);
         Assert.Equal(1, (int?)_host.TaskEnd()["sentMetricCount"]);

@@ -23,9 +23,8 @@ public class NewtonsoftToSystemTextConverter : JsonConverter<JArray>
     /// </summary>
     public override void Write(Utf8JsonWriter writer, JArray value, JsonSerializerOptions options)
     {
-        // The array's text is serialized as a JSON string, so the writer receives one quoted
-        // string value, not nested array elements.
-        var jsonString = JsonSerializer.Serialize(value.ToString(), options);
+        // The array's text is parsed, so the writer receives the nested array elements.
+        var jsonString = value.ToString();
 
         using var jsonDocument = JsonDocument.Parse(jsonString);
 
