@@ -77,7 +77,7 @@ namespace Agent.Plugins.Postgresql.RequestDataFlow
                 await _taskParametersService.ValidateTaskParameters(logOptions, taskParameters, variables);
 
                 var connectionOptions = taskParameters.Adapt<RawSqlConnectionOptions>();
-                var connection = await _sqlService.Connect(connectionOptions);
+                await using var connection = await _sqlService.Connect(connectionOptions);
 
                 var queryResult = await _sqlService.ExecuteQuery(logOptions, connection, taskParameters.Query);
                 taskResult.QueryResponseTime = queryResult.ResponseTime;
@@ -85,8 +85,8 @@ namespace Agent.Plugins.Postgresql.RequestDataFlow
                 // throws.
                 taskResult.QueryResultRowCount = queryResult.Result.Count();
 
-                // The connection is closed only on this path; an exception thrown by the query or
-                // earlier skips this block.
+                // The close is logged only on this path; when the query throws, the using
+                // declaration disposes the connection instead.
                 if (connection is not null)
                 {
                     await connection.CloseAsync();

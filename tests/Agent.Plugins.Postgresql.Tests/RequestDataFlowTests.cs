@@ -12,6 +12,7 @@ public class RequestDataFlowTests
     [Fact]
     public async Task Rows_are_sent_as_events_in_batches()
     {
+        var sessions = await TestHost.Sessions();
         await _host.Run(Command, TestHost.Variables($$"""
             { "dbName": "postgres", "query": "{{ThreeRows}}", "sendAsEvents": { "batchSize": 2, "labels": { "source": "test" } } }
             """));
@@ -32,6 +33,7 @@ public class RequestDataFlowTests
         Assert.True(rows[2]!.AsObject().ContainsKey("amount"));
         Assert.Null(rows[2]!["amount"]);
         Assert.Equal(3, (int?)_host.TaskEnd()["sentEventsCount"]);
+        Assert.True(await TestHost.Sessions(sessions) <= sessions, "the task's connection stayed open");
     }
 
     [Fact]
@@ -69,6 +71,18 @@ public class RequestDataFlowTests
         Assert.Equal("'Query' must not be empty.", (string?)fail["Query"]);
         Assert.Empty(_host.Requests);
         Assert.Equal("error", (string?)_host.TaskEnd()["level"]);
+    }
+
+    [Fact]
+    public async Task A_failing_query_fails_the_task_and_leaves_no_connection_open()
+    {
+        var sessions = await TestHost.Sessions();
+        await _host.Run(Command, TestHost.Variables("""{ "dbName": "postgres", "query": "SELECT nope" }"""));
+
+        Assert.Contains(_host.Logs, log => (string?)log["stepName"] == "executeQuery" && (string?)log["level"] == "error");
+        Assert.Empty(_host.Requests);
+        Assert.Equal("error", (string?)_host.TaskEnd()["level"]);
+        Assert.True(await TestHost.Sessions(sessions) <= sessions, "the task's connection stayed open");
     }
 
     [Fact]

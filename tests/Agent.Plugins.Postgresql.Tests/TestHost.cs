@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Monq.Plugins.Abstractions;
 using Newtonsoft.Json;
+using Npgsql;
 using PrometheusGrpc;
 using Xunit;
 
@@ -40,6 +41,30 @@ public sealed class TestHost : ILoggerProvider, ILogger
         variables.TryAdd("userspaceId", 7);
         variables.TryAdd("consoleSyncLogLevel", "Debug");
         return variables;
+    }
+
+    /// <summary>
+    /// Client sessions on the server beside the one asking, read again for a few seconds while
+    /// there are more than <paramref name="settled"/>: the backend of a closed connection ends soon after.
+    /// </summary>
+    public static async Task<long> Sessions(long settled = long.MaxValue)
+    {
+        var variables = Variables("{}");
+        var connectionString = new NpgsqlConnectionStringBuilder
+        {
+            Host = (string)variables["host"], Port = Convert.ToInt32(variables["port"]), Pooling = false,
+            Username = (string)variables["username"], Password = (string)variables["password"]
+        }.ConnectionString;
+        for (var attempt = 0; ; attempt++)
+        {
+            await using var connection = new NpgsqlConnection(connectionString);
+            await connection.OpenAsync();
+            await using var command = new NpgsqlCommand(
+                "SELECT count(*) FROM pg_stat_activity WHERE backend_type = 'client backend' AND pid <> pg_backend_pid()", connection);
+            var count = (long)(await command.ExecuteScalarAsync())!;
+            if (count <= settled || attempt == 30) return count;
+            await Task.Delay(100);
+        }
     }
 
     public async Task Run(string command, Dictionary<string, object> variables)

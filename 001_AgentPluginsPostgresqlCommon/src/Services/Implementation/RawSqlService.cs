@@ -22,8 +22,9 @@ public class RawSqlService : IRawSqlService
 	}
 
 	/// <summary>
-	/// Builds a new data source for each call. The step is logged complete before the connection
-	/// opens, so an open failure logs complete, then exception and fail.
+	/// Opens a new unpooled connection for each call, so closing it ends the session. The step is
+	/// logged complete before the connection opens, so an open failure logs complete, then
+	/// exception and fail.
 	/// </summary>
 	public async Task<NpgsqlConnection> Connect(RawSqlConnectionOptions options)
 	{
@@ -33,11 +34,11 @@ public class RawSqlService : IRawSqlService
 			await LogBegin(options, ConnectStepName);
 				
 			var connectionString = GetConnectionString(options);
-			var dataSourceBuilder = new NpgsqlDataSourceBuilder(connectionString);
-			var dataSource = dataSourceBuilder.Build();
+			var connection = new NpgsqlConnection(connectionString);
 			await LogComplete(options, ConnectStepName, connectTimer.Elapsed);
 			// The caller owns the returned connection and must dispose it.
-			return await dataSource.OpenConnectionAsync(options.CancellationToken);
+			await connection.OpenAsync(options.CancellationToken);
+			return connection;
 		}
 		catch (Exception e)
 		{
@@ -126,7 +127,8 @@ public class RawSqlService : IRawSqlService
 			Username = options.Username,
 			Password = options.Password,
 			Database = options.DbName,
-			SslMode = options.SslMode
+			SslMode = options.SslMode,
+			Pooling = false
 		};
 		return opt.ConnectionString;
 	}
