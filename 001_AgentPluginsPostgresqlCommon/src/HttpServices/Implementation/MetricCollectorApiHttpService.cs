@@ -58,7 +58,7 @@ public class MetricCollectorApiHttpService : IMetricCollectorApiHttpService
             }
         };
 
-        var response = await client.PostAsync(uri, content, cancellationToken);
+        using var response = await client.PostAsync(uri, content, cancellationToken);
         // Any non-success status throws HttpRequestException to the caller.
         response.EnsureSuccessStatusCode();
     }

@@ -30,7 +30,7 @@ public class StreamDataCollectorApiHttpService : IStreamDataCollectorApiHttpServ
         client.DefaultRequestHeaders.TryAddWithoutValidation(CommonConstants.UserspaceHeader, userspaceId.ToString());
         client.DefaultRequestHeaders.TryAddWithoutValidation(CommonConstants.StreamKeyHeader, streamKey);
 
-        var response = await client.PostAsJsonAsync(uri, events, CommonConstants.DefaultJsonSerializerOptions, cancellationToken);
+        using var response = await client.PostAsJsonAsync(uri, events, CommonConstants.DefaultJsonSerializerOptions, cancellationToken);
         // Any non-success status throws HttpRequestException to the caller.
         response.EnsureSuccessStatusCode();
     }
