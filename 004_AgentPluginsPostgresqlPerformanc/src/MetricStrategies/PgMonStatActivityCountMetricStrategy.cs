@@ -79,7 +79,8 @@ LEFT JOIN
                 var parts = row.ToArray();
                 var datname = parts[0]?.ToString();
                 var state = parts[1]?.ToString();
-                // A NULL user or application name gives a null label value.
+                // A NULL user or application name comes as DBNull, whose text gives an empty label
+                // value.
                 var usename = parts[2]?.ToString();
                 var applicationName = parts[3]?.ToString();
                 var count = ExtractDoubleValue(parts[4]);

@@ -77,8 +77,8 @@ LEFT JOIN
                 var parts = row.ToArray();
                 var datname = parts[0]?.ToString();
                 var state = parts[1]?.ToString();
-                // Padding rows carry NULL user and application names, which give null label
-                // values.
+                // Padding rows carry NULL user and application names, which come as DBNull and
+                // give empty label values.
                 var usename = parts[2]?.ToString();
                 var applicationName = parts[3]?.ToString();
                 var value = ExtractDoubleValue(parts[4]);
