@@ -55,12 +55,12 @@ public sealed class TestHost : ILoggerProvider, ILogger
             Host = (string)variables["host"], Port = Convert.ToInt32(variables["port"]), Pooling = false,
             Username = (string)variables["username"], Password = (string)variables["password"]
         }.ConnectionString;
+        await using var connection = new NpgsqlConnection(connectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(
+            "SELECT count(*) FROM pg_stat_activity WHERE backend_type = 'client backend' AND pid <> pg_backend_pid()", connection);
         for (var attempt = 0; ; attempt++)
         {
-            await using var connection = new NpgsqlConnection(connectionString);
-            await connection.OpenAsync();
-            await using var command = new NpgsqlCommand(
-                "SELECT count(*) FROM pg_stat_activity WHERE backend_type = 'client backend' AND pid <> pg_backend_pid()", connection);
             var count = (long)(await command.ExecuteScalarAsync())!;
             if (count <= settled || attempt == 30) return count;
             await Task.Delay(100);
