@@ -17,7 +17,7 @@ public class PgMonDatabaseSizeBytesMetricStrategy : MetricStrategyBase
 {
     public const string MetricName = "pg_mon_database_size_bytes";
 
-    private const string PgMonStatActivityCountQuery = """
+    private const string PgMonDatabaseSizeBytesQuery = """
                                                        SELECT pg_database.datname, 
                                                        pg_database_size(pg_database.datname) AS pg_database_size 
                                                        FROM pg_database;
@@ -42,7 +42,7 @@ public class PgMonDatabaseSizeBytesMetricStrategy : MetricStrategyBase
             return Enumerable.Empty<TimeSeries>();
         }
 
-        var queryResult = await sqlService.ExecuteQuery(options, connection, PgMonStatActivityCountQuery);
+        var queryResult = await sqlService.ExecuteQuery(options, connection, PgMonDatabaseSizeBytesQuery);
 
         // A null result counts as no data, not as an error, so the step still logs completion.
         return queryResult is null

@@ -27,7 +27,7 @@ public class PgMonReplicationLagMetricStrategy : MetricStrategyBase
     /// is the time since the last replayed transaction, clamped at 0. For example, a last replay
     /// 12.5 s ago gives 12.5.
     /// </summary>
-    private const string PgMonStatActivityCountQuery =
+    private const string PgMonReplicationLagQuery =
         @"SELECT
 	CASE
 		WHEN NOT pg_is_in_recovery() THEN 0
@@ -45,7 +45,7 @@ public class PgMonReplicationLagMetricStrategy : MetricStrategyBase
         // With no connection, no series is emitted.
         if (connection is null)
             return Enumerable.Empty<TimeSeries>();
-        var query = await sqlService.ExecuteQuery(options, connection, PgMonStatActivityCountQuery);
+        var query = await sqlService.ExecuteQuery(options, connection, PgMonReplicationLagQuery);
         if (query is null) return Enumerable.Empty<TimeSeries>();
         return await CreateMetric(options, query.Result);
     }

@@ -27,7 +27,7 @@ public class PgMonStatActivityMaxTxDurationMetricStrategy : MetricStrategyBase
     /// xact_start is NULL for sessions with no open transaction, so MAX ignores them; a group or
     /// state with none reports 0. For example, transactions 3 s and 40 s old in one group give 40.
     /// </summary>
-    private const string PgMonStatActivityCountQuery =
+    private const string PgMonStatActivityMaxTxDurationQuery =
         @"SELECT
 	pg_database.datname,
 	tmp.state,
@@ -60,7 +60,7 @@ LEFT JOIN
         // With no connection, no series is emitted.
         if (connection is null)
             return Enumerable.Empty<TimeSeries>();
-        var query = await sqlService.ExecuteQuery(options, connection, PgMonStatActivityCountQuery);
+        var query = await sqlService.ExecuteQuery(options, connection, PgMonStatActivityMaxTxDurationQuery);
         if (query is null) return Enumerable.Empty<TimeSeries>();
         return await CreateMetric(options, query.Result);
     }

@@ -26,7 +26,7 @@ public class PgMonStatDatabaseDeadlocksMetricStrategy : MetricStrategyBase
     /// pg_stat_database includes a row with NULL datname for shared objects, which is dropped
     /// below.
     /// </summary>
-    private const string PgMonStatActivityCountQuery = @"SELECT datname ,deadlocks FROM pg_stat_database;";
+    private const string PgMonStatDatabaseDeadlocksQuery = @"SELECT datname ,deadlocks FROM pg_stat_database;";
 
     protected override async Task<IEnumerable<TimeSeries>> GetMetricsCore(MetricStrategyOptions options,
         IRawSqlService sqlService, NpgsqlConnection? connection)
@@ -34,7 +34,7 @@ public class PgMonStatDatabaseDeadlocksMetricStrategy : MetricStrategyBase
         // With no connection, no series is emitted.
         if (connection is null)
             return Enumerable.Empty<TimeSeries>();
-        var query = await sqlService.ExecuteQuery(options, connection, PgMonStatActivityCountQuery);
+        var query = await sqlService.ExecuteQuery(options, connection, PgMonStatDatabaseDeadlocksQuery);
         if (query is null) return Enumerable.Empty<TimeSeries>();
         return await CreateMetric(options, query.Result);
     }
