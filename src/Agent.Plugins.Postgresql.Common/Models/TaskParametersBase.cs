@@ -1,3 +1,4 @@
+using Agent.Plugins.Postgresql.Common.Configuration;
 using System.Text.Json;
 using Monq.Plugins.Abstractions.Extensions;
 using LogLevel = Microsoft.Extensions.Logging.LogLevel;
@@ -32,7 +33,7 @@ public abstract class TaskParametersBase
 	public string Username { get; set; } = string.Empty;
 	public string Password { get; set; } = string.Empty;
 	public string Host { get; set; } = string.Empty;
-	public int Port { get; set; } = 5432;
+	public int Port { get; set; } = CommonConstants.DefaultParameterValues.Port;
 	public SslMode SslMode { get; set; } = SslMode.Prefer;
 	public CancellationToken CancellationToken { get; set; } = CancellationToken.None;
 	public long UserspaceId { get; set; }

@@ -1,3 +1,4 @@
+using Agent.Plugins.Postgresql.Common.Configuration;
 using Npgsql;
 
 namespace Agent.Plugins.Postgresql.Common.ServiceOptions;
@@ -10,7 +11,7 @@ public class RawSqlConnectionOptions : LogOptions
 	public string Username { get; set; } = string.Empty;
 	public string Password { get; set; } = string.Empty;
 	public string Host { get; set; } = string.Empty;
-	public int Port { get; set; } = 5432;
+	public int Port { get; set; } = CommonConstants.DefaultParameterValues.Port;
 	public string DbName { get; set; } = string.Empty;
 	public SslMode SslMode { get; set; }
 }
